@@ -1,0 +1,9 @@
+using System.Drawing.Imaging;
+
+namespace FrameRoll
+{
+    /// <summary>
+    /// Added has value zero, so an unassigned status reads as Added.
+    /// </summary>
+    public enum RollingFrameStatus { Added, Unchanged, Unmatched }
+}
