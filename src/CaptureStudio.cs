@@ -10,12 +10,12 @@ using System.Windows.Forms;
 
 namespace FrameRoll {
 internal sealed partial class CaptureStudio : Form {
-    private static readonly Color Background = Color.FromArgb(16, 21, 30);
+    internal static readonly Color Background = Color.FromArgb(16, 21, 30);
     private static readonly Color Surface = Color.FromArgb(27, 35, 48);
-    private static readonly Color Field = Color.FromArgb(36, 46, 61);
-    private static readonly Color Ink = Color.FromArgb(240, 244, 250);
-    private static readonly Color Muted = Color.FromArgb(174, 187, 205);
-    private static readonly Color Accent = Color.FromArgb(107, 232, 189);
+    internal static readonly Color Field = Color.FromArgb(36, 46, 61);
+    internal static readonly Color Ink = Color.FromArgb(240, 244, 250);
+    internal static readonly Color Muted = Color.FromArgb(174, 187, 205);
+    internal static readonly Color Accent = Color.FromArgb(107, 232, 189);
     private readonly ComboBox mode;
     private readonly ComboBox source;
     private readonly ComboBox rollSource;
@@ -886,7 +886,7 @@ internal sealed partial class CaptureStudio : Form {
         row.Controls.Add(control);
         return row;
     }
-    private static Button Action(string text, bool primary) {
+    internal static Button Action(string text, bool primary) {
         Button button = new Button {
             Text = text, FlatStyle = FlatStyle.Flat, ForeColor = primary ? Background : Ink,
             BackColor = primary ? Accent : Field, Font = new Font("Segoe UI Semibold", 9.5F),
