@@ -282,12 +282,15 @@ BOOL SetForegroundWindow(HWND window) {
     return End() && top != 0;
 }
 
+/* With PointerRoot focus the keyboard follows the pointer, so the window under it has the keys. */
 HWND GetForegroundWindow(void) {
-    Window focus;
-    int revert;
+    Window focus, root, child = 0;
+    int revert, x, y, windowX, windowY;
+    unsigned int mask;
     if (!Begin()) return 0;
     XGetInputFocus(display, &focus, &revert);
-    HWND handle = focus == None || focus == PointerRoot ? 0 : HandleOf(TopLevel(focus));
+    if (focus == PointerRoot) XQueryPointer(display, Root(), &root, &child, &x, &y, &windowX, &windowY, &mask);
+    HWND handle = focus == None ? 0 : HandleOf(focus == PointerRoot ? child : TopLevel(focus));
     End();
     return handle;
 }
@@ -368,6 +371,11 @@ static int SendKey(const KEYBDINPUT *input) {
     if (unicode && XkbKeycodeToKeysym(display, code, 0, 0) != symbol &&
         XkbKeycodeToKeysym(display, code, 0, 1) == symbol)
         shift = XKeysymToKeycode(display, XK_Shift_L);
+    /* A press of a key that is still held, such as the key typed on the preview that is being
+       forwarded, would be taken for a repeat, so the held key is let go first. */
+    char keys[32];
+    XQueryKeymap(display, keys);
+    if (!release && (keys[code / 8] & (1 << (code % 8)))) XTestFakeKeyEvent(display, code, False, CurrentTime);
     if (shift && !release) XTestFakeKeyEvent(display, shift, True, CurrentTime);
     XTestFakeKeyEvent(display, code, !release, CurrentTime);
     if (shift && !release) XTestFakeKeyEvent(display, shift, False, CurrentTime);
