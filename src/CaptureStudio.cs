@@ -12,7 +12,7 @@ namespace FrameRoll {
 internal sealed partial class CaptureStudio : Form {
     internal static readonly Color Background = Color.FromArgb(16, 21, 30);
     private static readonly Color Surface = Color.FromArgb(27, 35, 48);
-    internal static readonly Color Field = Color.FromArgb(36, 46, 61);
+    private static readonly Color Field = Color.FromArgb(36, 46, 61);
     internal static readonly Color Ink = Color.FromArgb(240, 244, 250);
     internal static readonly Color Muted = Color.FromArgb(174, 187, 205);
     internal static readonly Color Accent = Color.FromArgb(107, 232, 189);
