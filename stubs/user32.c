@@ -125,6 +125,15 @@ static int Area(Window top, RECT *rect) {
     return 1;
 }
 
+/* Where the pointer is on the root, the root's child under it and the button mask. */
+static int Pointer(POINT *at, Window *child, unsigned int *mask) {
+    Window root;
+    int windowX, windowY;
+    *child = 0;
+    *mask = 0;
+    return XQueryPointer(display, Root(), &root, child, &at->x, &at->y, &windowX, &windowY, mask);
+}
+
 /* The root's viewable children, top of the stacking order first. */
 static unsigned int TopLevels(Window *result, unsigned int capacity) {
     Window root, parent, *children;
@@ -284,12 +293,13 @@ BOOL SetForegroundWindow(HWND window) {
 
 /* With PointerRoot focus the keyboard follows the pointer, so the window under it has the keys. */
 HWND GetForegroundWindow(void) {
-    Window focus, root, child = 0;
-    int revert, x, y, windowX, windowY;
+    Window focus, child = 0;
+    int revert;
+    POINT at;
     unsigned int mask;
     if (!Begin()) return 0;
     XGetInputFocus(display, &focus, &revert);
-    if (focus == PointerRoot) XQueryPointer(display, Root(), &root, &child, &x, &y, &windowX, &windowY, &mask);
+    if (focus == PointerRoot) Pointer(&at, &child, &mask);
     HWND handle = focus == None ? 0 : HandleOf(focus == PointerRoot ? child : TopLevel(focus));
     End();
     return handle;
@@ -309,13 +319,10 @@ BOOL ShowWindow(HWND window, int command) {
 }
 
 BOOL GetCursorPos(POINT *point) {
-    Window root, child;
-    int x, y, windowX, windowY;
+    Window child;
     unsigned int mask;
     if (!Begin()) return 0;
-    int ok = XQueryPointer(display, Root(), &root, &child, &x, &y, &windowX, &windowY, &mask);
-    point->x = x;
-    point->y = y;
+    int ok = Pointer(point, &child, &mask);
     return End() && ok;
 }
 
@@ -327,12 +334,12 @@ BOOL SetCursorPos(int x, int y) {
 
 /* The pointer's button mask answers for VK_LBUTTON, VK_RBUTTON and VK_MBUTTON. */
 short GetAsyncKeyState(int key) {
-    Window root, child;
-    int x, y, windowX, windowY;
-    unsigned int mask = 0;
+    Window child;
+    POINT at;
+    unsigned int mask;
     unsigned int wanted = key == 1 ? Button1Mask : key == 2 ? Button3Mask : key == 4 ? Button2Mask : 0;
     if (wanted == 0 || !Begin()) return 0;
-    XQueryPointer(display, Root(), &root, &child, &x, &y, &windowX, &windowY, &mask);
+    Pointer(&at, &child, &mask);
     End();
     return (mask & wanted) ? (short)0x8000 : 0;
 }
