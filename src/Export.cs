@@ -310,7 +310,8 @@ namespace FrameRoll {
                     }
                     // A 18-point margin is kept on every side. A4 portrait, 1920 pixels wide:
                     // 559.28 / 1920 ≈ 0.2913, so floor(805.89 / 0.2913) = 2766 rows per page.
-                    normalScale = Math.Min((width - 36) / image.Width, height - 36);
+                    // A narrow image keeps 0.75 points per pixel, as Fit image does.
+                    normalScale = Math.Min((width - 36) / image.Width, PointsPerPixel);
                     // At least one row per page keeps the division below from dividing by zero.
                     rowsPerPage = Math.Max(1, (int)Math.Min(int.MaxValue,
                         Math.Floor((height - 36) / normalScale)));

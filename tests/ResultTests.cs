@@ -68,6 +68,11 @@ public class ResultTests {
                 Ui.Call(studio, "SetResult", Coded(300, 400));
                 Ui.Get<ComboBox>(studio, "format").SelectedIndex = 1;
                 Ui.Get<ComboBox>(studio, "paper").SelectedIndex = 1;
+                Ui.Get<Button>(studio, "save").PerformClick();
+                Ui.Until(() => Ui.Get<Label>(studio, "status").Text.StartsWith("Saved "));
+                // A narrow image keeps 0.75 points per pixel on A4: 300 × 400 px are drawn 225 × 300 pt.
+                Assert.Contains("\n225 0 0 300 ", File.ReadAllText(sandbox.Saved("*.pdf")[0], Encoding.ASCII));
+                File.Delete(sandbox.Saved("*.pdf")[0]);
                 CheckBox landscape = Ui.Get<CheckBox>(studio, "landscape");
                 Assert.True(landscape.Enabled);
                 landscape.Checked = true;
