@@ -160,24 +160,23 @@ namespace FrameRoll {
 
         private static void FilterRow(byte[] row, byte[] previous, byte[] filtered,
             bool first) {
-            long noneCost = 0, upCost = 0;
+            long subCost = 0, upCost = 0;
             for (int i = 0; i < row.Length; i++) {
                 int left = i < 3 ? 0 : row[i - 3];
-                // Minus binds tighter than &, so this is (row[i] - left) & 255, the Sub residue;
-                // noneCost therefore prices filter type 1.
-                int none = row[i] - left & 255;
+                // Minus binds tighter than &, so this is (row[i] - left) & 255, the Sub residue.
+                int sub = row[i] - left & 255;
                 int up = row[i] - previous[i] & 255;
                 // Each residue is priced as a signed byte's magnitude, so 250 costs 6. The lower
                 // total wins, and ties go to Up.
-                noneCost += none < 128 ? none : 256 - none;
+                subCost += sub < 128 ? sub : 256 - sub;
                 upCost += up < 128 ? up : 256 - up;
             }
-            // Despite the name, upFilter true selects PNG filter type 1 (Sub: subtract the same
-            // channel one pixel left), otherwise type 2 (Up: subtract the byte above). The first
-            // row always takes Sub because previous is still all zero there.
-            bool upFilter = first || noneCost < upCost;
-            filtered[0] = (byte)(upFilter ? 1 : 2);
-            if (upFilter) {
+            // subFilter true selects PNG filter type 1 (Sub: subtract the same channel one pixel
+            // left), otherwise type 2 (Up: subtract the byte above). The first row always takes
+            // Sub because previous is still all zero there.
+            bool subFilter = first || subCost < upCost;
+            filtered[0] = (byte)(subFilter ? 1 : 2);
+            if (subFilter) {
                 for (int i = 0; i < 3; i++) filtered[i + 1] = row[i];
                 for (int i = 3; i < row.Length; i++) filtered[i + 1] = (byte)(row[i] - row[i - 3]);
             } else {
