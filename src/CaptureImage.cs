@@ -212,15 +212,15 @@ namespace FrameRoll {
                             for (int x = 0; x < samples.Length; x++) {
                                 Sample horizontal = samples[x];
                                 for (int channel = 0; channel < 3; channel++) {
-                                    int upperLeft = horizontal.Start * 3 + channel;
-                                    int upperRight = horizontal.End * 3 + channel;
+                                    int left = horizontal.Start * 3 + channel;
+                                    int right = horizontal.End * 3 + channel;
                                     // Each weight pair sums to 256, so the products sum to 65536.
                                     // Adding 32768 and shifting by 16 rounds to the nearest byte.
                                     // The maximum is 255*65536, which fits in an int.
-                                    int topValue = upper[upperLeft] * horizontal.StartWeight
-                                        + upper[upperRight] * horizontal.EndWeight;
-                                    int bottomValue = lower[upperLeft] * horizontal.StartWeight
-                                        + lower[upperRight] * horizontal.EndWeight;
+                                    int topValue = upper[left] * horizontal.StartWeight
+                                        + upper[right] * horizontal.EndWeight;
+                                    int bottomValue = lower[left] * horizontal.StartWeight
+                                        + lower[right] * horizontal.EndWeight;
                                     // The reader yields RGB while bitmap memory is BGR, hence the
                                     // reversed channel index.
                                     output[x * 3 + 2 - channel] = (byte)(
