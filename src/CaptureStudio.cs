@@ -27,7 +27,7 @@ internal sealed partial class CaptureStudio : Form {
     private readonly CheckBox autoSave;
     private readonly CheckBox controlSource;
     private readonly Label folderName;
-    private readonly ToolTip folderTip;
+    private readonly ToolTip toolTip;
     private readonly NumberBox delay;
     private readonly NumberBox top;
     private readonly NumberBox bottom;
@@ -100,7 +100,7 @@ internal sealed partial class CaptureStudio : Form {
         autoSave.Checked = preferences.AutoSave;
         controlSource = Check("Control source", false);
         folderName = LabelOf(string.Empty, 9, false);
-        folderTip = new ToolTip();
+        toolTip = new ToolTip();
         delay = new NumberBox(0, 10, 0);
         top = new NumberBox(0, 2000, 0);
         bottom = new NumberBox(0, 2000, 0);
@@ -244,7 +244,7 @@ internal sealed partial class CaptureStudio : Form {
         controlSource.Margin = new Padding(10, 9, 0, 3);
         liveBar.Controls.Add(liveButton);
         liveBar.Controls.Add(controlSource);
-        folderTip.SetToolTip(
+        toolTip.SetToolTip(
             controlSource,
             "Send clicks, mouse wheel and typing to your selected source. Escape exits control.");
         resultArea.Controls.Add(liveBar, 0, 1);
@@ -734,7 +734,7 @@ internal sealed partial class CaptureStudio : Form {
 
     private void UpdateFolderLabel() {
         folderName.Text = preferences.Folder;
-        folderTip.SetToolTip(folderName, preferences.Folder);
+        toolTip.SetToolTip(folderName, preferences.Folder);
     }
 
     private bool RememberSavePreferences() {
@@ -823,7 +823,7 @@ internal sealed partial class CaptureStudio : Form {
         if (disposing) {
             liveActive = false; liveRevision++;
             liveTimer.Dispose();
-            folderTip.Dispose();
+            toolTip.Dispose();
             rollTimer.Dispose(); tray.Dispose();
             if (rolling != null) rolling.Dispose();
             if (cropped != null) cropped.Dispose();
