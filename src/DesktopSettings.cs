@@ -1,5 +1,4 @@
 using System;
-using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 
