@@ -142,7 +142,7 @@ namespace FrameRoll {
             // leaveOpen keeps output usable for the trailer after disposing, which finishes the
             // deflate data.
             using (DeflateStream deflate = new DeflateStream(output,
-                System.IO.Compression.CompressionLevel.Optimal, true)) {
+                CompressionLevel.Optimal, true)) {
                 for (int y = 0; y < height; y++) {
                     reader.Read(row);
                     // previous starts zeroed on every call, so each PDF page slice decodes on its
@@ -296,7 +296,7 @@ namespace FrameRoll {
                     width = image.Width * normalScale;
                     height = MaxPageSize;
                     rowsPerPage = (int)Math.Min(int.MaxValue,
-                        Math.Floor((height / normalScale)));
+                        Math.Floor(height / normalScale));
                 } else {
                     bool letter = string.Equals(paper, "Letter", StringComparison.OrdinalIgnoreCase);
                     if (!letter && !string.Equals(paper, "A4", StringComparison.OrdinalIgnoreCase)) {
