@@ -192,9 +192,9 @@ namespace FrameRoll
         {
             // These margins skip the edges, where scrollbars and borders tend to sit. For width
             // 800 the margins are 20 and 25, usable is 755, and 60 columns are taken.
-            var margin = Math.Min(20, bitmap.Width / 20);
+            var leftMargin = Math.Min(20, bitmap.Width / 20);
             var rightMargin = Math.Min(25, bitmap.Width / 12);
-            var usable = bitmap.Width - margin - rightMargin;
+            var usable = bitmap.Width - leftMargin - rightMargin;
             columns = Math.Min(60, usable);
             samples = new byte[columns * bitmap.Height];
             var columnOffsets = new int[columns];
@@ -202,7 +202,7 @@ namespace FrameRoll
             {
                 // Each x is the centre of one of columns equal slices of the usable width. Times 4
                 // gives the byte offset in a 32-bit row.
-                var x = margin + (2 * column + 1) * usable / (2 * columns);
+                var x = leftMargin + (2 * column + 1) * usable / (2 * columns);
                 columnOffsets[column] = x * 4;
             }
 
